@@ -1,5 +1,5 @@
 /*
- * Declares how Opal authorization data becomes a principal and an access token.
+ * Declares how Opal authorization data becomes a principal, or into the reason it was refused.
  */
 using System.Security.Claims;
 using Dalnonix.Opal.Tools;
@@ -8,5 +8,5 @@ namespace Dalnonix.Cms.Opal.Core;
 
 public interface ITalroRiaTokenHelper
 {
-    Task<(ClaimsPrincipal principal, string accessToken)> Authorize(OpalAuthorizationData authorizationData);
+    Task<(ClaimsPrincipal? Principal, string? Error)> Authorize(OpalAuthorizationData? authorizationData);
 }

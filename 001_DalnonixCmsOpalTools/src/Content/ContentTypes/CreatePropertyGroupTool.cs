@@ -19,33 +19,6 @@ using System.Text.Json;
 
 namespace Dalnonix.Cms.Opal.Tools.Content.ContentTypes;
 
-/// <summary>
-/// Input parameters for the CreatePropertyGroupTool.
-/// </summary>
-internal class CreatePropertyGroupParameters
-{
-    /// <summary>
-    /// The machine-readable key that must be unique in the CMS.
-    /// </summary>
-    [Required]
-    [MaxLength(256)]
-    [Description("A machine-readable key that must be unique in the CMS.")]
-    public required string Key { get; set; }
-
-    /// <summary>
-    /// The sort order for display in the CMS UI. Defaults to 100.
-    /// </summary>
-    [Description("The sort order for displaying this property group in the CMS UI. Defaults to 100.")]
-    public int SortOrder { get; set; } = 100;
-
-    /// <summary>
-    /// The human-readable display name. If not specified, the key is used.
-    /// </summary>
-    [MaxLength(256)]
-    [Description("The human-readable display name. If not provided, the key is used.")]
-    public string? DisplayName { get; set; }
-}
-
 [McpServerToolType]
 internal class CreatePropertyGroupTool
 {

@@ -1,0 +1,23 @@
+// Registers the stand-ins of the CMS host's services, as the host itself would at start.
+using EPiServer.DataAbstraction;
+using EPiServer.Security;
+using EPiServer.Security.Internal;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EPiServer.ServiceLocation;
+
+public static class CmsStandInServices
+{
+    public static IServiceCollection AddCmsStandIns(this IServiceCollection services, params string[] languages)
+    {
+        services.AddSingleton<IContentTypeRepository, ContentTypeRepository>();
+        services.AddSingleton<ITabDefinitionRepository, TabDefinitionRepository>();
+        services.AddSingleton<ILanguageBranchRepository>(new LanguageBranchRepository(languages.Select(l => new LanguageBranch { LanguageID = l })));
+        services.AddSingleton<ContentRepository>();
+        services.AddSingleton<IContentModelUsage>(sp => sp.GetRequiredService<ContentRepository>());
+        services.AddScoped<IPrincipalAccessor, PrincipalAccessor>();
+        services.AddSingleton<IVirtualRoleRepository, VirtualRoleRepository>();
+        services.AddSingleton<ISynchronizedApplicationsRepository, SynchronizedApplicationsRepository>();
+        return services;
+    }
+}
