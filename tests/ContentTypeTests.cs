@@ -31,3 +31,61 @@ public class ContentTypeTests(HostFixture host)
         Assert.Equal("_page", page.GetProperty("baseType").GetString());
     }
 }
+
+[Collection("host")]
+public class ContentTypeJobTests(HostFixture host)
+{
+    [Fact]
+    public async Task CreateGetUpdateDelete_ContentType_OverMcp()
+    {
+        var (text, isError) = await host.CallTool("paas_cms_create_content_type", new
+        {
+            key = "JobArticle", displayName = "Article", baseType = "_page",
+            properties = """{"Title":{"Type":"string","DisplayName":"Title","IsRequired":true}}"""
+        });
+        Assert.False(isError, text);
+
+        (text, isError) = await host.CallTool("paas_cms_update_content_type", new { key = "JobArticle", properties = """{"Body":{"Type":"xhtmlstring"},"Title":{"DisplayName":"Heading"}}""" });
+        Assert.False(isError, text);
+
+        var (_, details) = await host.Opal("paas_cms_get_content_type_details", new { contentTypeKey = "JobArticle" });
+        var properties = details.GetProperty("properties");
+        Assert.Equal("Heading", properties.GetProperty("Title").GetProperty("displayName").GetString());
+        Assert.Equal("XhtmlString", properties.GetProperty("Body").GetProperty("type").GetString());
+
+        (text, isError) = await host.CallTool("paas_cms_delete_content_type", new { contentTypeKey = "JobArticle" });
+        Assert.False(isError, text);
+        (text, isError) = await host.CallTool("paas_cms_get_content_type_details", new { contentTypeKey = "JobArticle" });
+        Assert.True(isError);
+        Assert.Contains("not found", text);
+    }
+
+    [Theory]
+    [InlineData("Bad2", "Bad", "_nope", "Invalid base type")]
+    [InlineData("ListTeaserDup", "Dup", "_component", "Content type already exists")]
+    public async Task CreateContentType_RejectsCheckedMistakes(string key, string displayName, string baseType, string title)
+    {
+        await host.CallTool("paas_cms_create_content_type", new { key = "ListTeaserDup", displayName = "Dup", baseType = "_component" });
+        var (status, body) = await host.Opal("paas_cms_create_content_type", new { key, displayName, baseType });
+        Assert.Equal(400, status);
+        Assert.Equal(title, body.GetProperty("title").GetString());
+    }
+
+    [Fact]
+    public async Task PropertyGroups_CreateThenList_OverOpal()
+    {
+        var (status, body) = await host.Opal("paas_cms_create_property_group", new { key = "SEO", displayName = "Search" });
+        Assert.Equal(200, status);
+        (status, body) = await host.Opal("paas_cms_list_property_groups", new { });
+        Assert.Equal(200, status);
+        Assert.Contains("SEO", body.GetRawText());
+    }
+
+    [Fact]
+    public async Task NonAdmin_IsDenied()
+    {
+        var (status, body) = await host.Opal("paas_cms_list_content_types", new { }, user: "editor");
+        Assert.Equal(400, status);
+        Assert.Equal("Access denied", body.GetProperty("title").GetString());
+    }
+}
