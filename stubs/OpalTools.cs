@@ -40,7 +40,7 @@ public sealed class OpalToolContext
     public CancellationToken CancellationToken { get; init; }
 }
 
-public sealed class OpalToolServiceBuilder(IServiceCollection services)
+public sealed class OpalToolServiceBuilder
 {
     internal List<Type> ToolTypes { get; } = new();
 
@@ -54,8 +54,6 @@ public sealed class OpalToolServiceBuilder(IServiceCollection services)
         ToolTypes.SelectMany(t => t.GetMethods().Select(m => (t, m, a: m.GetCustomAttribute<OpalToolAttribute>())))
             .Where(x => x.a is not null)
             .Select(x => (x.a!.Name ?? x.m.Name, x.t, x.m));
-
-    internal IServiceCollection Services => services;
 }
 
 public static class OpalToolServiceExtensions
@@ -64,7 +62,7 @@ public static class OpalToolServiceExtensions
 
     public static OpalToolServiceBuilder AddOpalToolService(this IServiceCollection services)
     {
-        var builder = new OpalToolServiceBuilder(services);
+        var builder = new OpalToolServiceBuilder();
         services.AddSingleton(builder);
         return builder;
     }
