@@ -2,6 +2,7 @@
 using EPiServer.DataAbstraction;
 using EPiServer.Security;
 using EPiServer.Security.Internal;
+using EPiServer.VisualBuilder;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EPiServer.ServiceLocation;
@@ -13,6 +14,7 @@ public static class CmsStandInServices
         services.AddSingleton<IContentTypeRepository, ContentTypeRepository>();
         services.AddSingleton<ITabDefinitionRepository, TabDefinitionRepository>();
         services.AddSingleton<ILanguageBranchRepository>(new LanguageBranchRepository(languages.Select(l => new LanguageBranch { LanguageID = l })));
+        services.AddSingleton<IDisplayTemplateRepository, DisplayTemplateRepository>();
         services.AddSingleton<ContentRepository>();
         services.AddSingleton<IContentModelUsage>(sp => sp.GetRequiredService<ContentRepository>());
         services.AddScoped<IPrincipalAccessor, PrincipalAccessor>();

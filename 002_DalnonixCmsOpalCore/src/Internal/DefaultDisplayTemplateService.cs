@@ -438,7 +438,7 @@ internal class DefaultDisplayTemplateService : IDisplayTemplateService
     /// </summary>
     private DisplayTemplateInfo MapToInfo(DisplayTemplate template) => new(
         Key: template.Key,
-        DisplayName: template.Name,
+        Name: template.Name,
         NodeType: template.NodeType,
         BaseType: template.BaseType?.ToString(),
         ContentType: template.ContentTypeID.HasValue
@@ -451,7 +451,7 @@ internal class DefaultDisplayTemplateService : IDisplayTemplateService
     /// </summary>
     private DisplayTemplateDetail MapToDetail(DisplayTemplate template) => new(
         Key: template.Key,
-        DisplayName: template.Name,
+        Name: template.Name,
         NodeType: template.NodeType,
         BaseType: template.BaseType?.ToString(),
         ContentType: template.ContentTypeID.HasValue
@@ -460,7 +460,7 @@ internal class DefaultDisplayTemplateService : IDisplayTemplateService
         IsDefault: template.IsDefault,
         Settings: template.Settings.Select(s => new DisplaySettingInfo(
             Key: s.Key,
-            DisplayName: s.Name,
+            Name: s.Name,
             Choices: s.Choices.Select(c => new DisplayChoiceInfo(c.Key, c.Name)).ToList()
         )).ToList());
 
