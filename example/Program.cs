@@ -19,6 +19,7 @@ app.UseAuthentication();
 app.UseAuthorization();
 app.MapMcp("/mcp").RequireClientSecretAuthorization();
 app.MapOpalTools();
+app.Services.SeedCmsStartData(app.Configuration.GetSection("Dalnonix:StartData"));
 
 // The stand-in identity service starts beside the host when its address is configured.
 await using var identity = app.Configuration["Dalnonix:IdentityStandIn:Url"] is { Length: > 0 } url

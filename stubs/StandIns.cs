@@ -1,8 +1,11 @@
 // Registers the stand-ins of the CMS host's services, as the host itself would at start.
+using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.Security;
 using EPiServer.Security.Internal;
 using EPiServer.VisualBuilder;
+using EPiServer.VisualBuilder.Compositions;
+using EPiServer.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EPiServer.ServiceLocation;
@@ -16,7 +19,14 @@ public static class CmsStandInServices
         services.AddSingleton<ILanguageBranchRepository>(new LanguageBranchRepository(languages.Select(l => new LanguageBranch { LanguageID = l })));
         services.AddSingleton<IDisplayTemplateRepository, DisplayTemplateRepository>();
         services.AddSingleton<ContentRepository>();
+        services.AddSingleton<IContentRepository>(sp => sp.GetRequiredService<ContentRepository>());
+        services.AddSingleton<IContentVersionRepository>(sp => sp.GetRequiredService<ContentRepository>());
+        services.AddSingleton<IPermanentLinkMapper>(sp => sp.GetRequiredService<ContentRepository>());
+        services.AddSingleton<IBlockPropertyFactory>(sp => sp.GetRequiredService<ContentRepository>());
         services.AddSingleton<IContentModelUsage>(sp => sp.GetRequiredService<ContentRepository>());
+        services.AddSingleton<IContentAccessEvaluator, ContentAccessEvaluator>();
+        services.AddSingleton<ICompositionMapper, CompositionMapper>();
+        services.AddSingleton<IBlueprintRepository, BlueprintRepository>();
         services.AddScoped<IPrincipalAccessor, PrincipalAccessor>();
         services.AddSingleton<IVirtualRoleRepository, VirtualRoleRepository>();
         services.AddSingleton<ISynchronizedApplicationsRepository, SynchronizedApplicationsRepository>();
