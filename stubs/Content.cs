@@ -18,7 +18,8 @@ namespace EPiServer
         T Get<T>(ContentReference contentLink, CultureInfo? language) where T : IContentData;
         bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData;
         bool TryGet(Guid contentGuid, out IContent? content);
-        T GetDefault<T>(ContentReference parentLink, int contentTypeID, CultureInfo language) where T : IContentData;
+        T Get<T>(Guid contentGuid) where T : IContentData;
+        T GetDefault<T>(ContentReference parentLink, int contentTypeID, CultureInfo? language = null) where T : IContentData;
         IEnumerable<T> GetLanguageBranches<T>(ContentReference contentLink) where T : IContentData;
         ContentReference Save(IContent content, SaveAction action);
         void MoveToWastebasket(ContentReference contentLink);
@@ -73,11 +74,14 @@ namespace EPiServer
             }
         }
 
-        public T GetDefault<T>(ContentReference parentLink, int contentTypeID, CultureInfo language) where T : IContentData
+        public T Get<T>(Guid contentGuid) where T : IContentData =>
+            Find(contentGuid) is { } map ? Get<T>(map.ContentReference) : throw new ContentNotFoundException($"Content with key '{contentGuid}' was not found.");
+
+        public T GetDefault<T>(ContentReference parentLink, int contentTypeID, CultureInfo? language = null) where T : IContentData
         {
             var content = CreateInstance(contentTypeID);
             content.ParentLink = parentLink;
-            content.Language = language;
+            content.Language = language ?? CultureInfo.GetCultureInfo("en");
             content.ContentGuid = Guid.NewGuid();
             return (T)(object)content;
         }

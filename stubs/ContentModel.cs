@@ -126,7 +126,12 @@ namespace EPiServer.Core
         public new BlockData CreateWritableClone() => (BlockData)base.CreateWritableClone();
     }
 
-    public class MediaData : ContentData { }
+    public class MediaData : ContentData
+    {
+        public Framework.Blobs.Blob? BinaryData { get; set; }
+        /// <summary>Where this item's blobs are kept.</summary>
+        public Uri BinaryDataContainer => new($"blob://media/{ContentGuid:N}/");
+    }
 
     public class ContentFolder : ContentData { }
 

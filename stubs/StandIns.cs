@@ -1,6 +1,7 @@
 // Registers the stand-ins of the CMS host's services, as the host itself would at start.
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
+using EPiServer.Framework.Blobs;
 using EPiServer.Security;
 using EPiServer.Security.Internal;
 using EPiServer.VisualBuilder;
@@ -27,6 +28,8 @@ public static class CmsStandInServices
         services.AddSingleton<IContentAccessEvaluator, ContentAccessEvaluator>();
         services.AddSingleton<ICompositionMapper, CompositionMapper>();
         services.AddSingleton<IBlueprintRepository, BlueprintRepository>();
+        services.AddSingleton<IBlobFactory, BlobFactory>();
+        services.AddSingleton<ContentMediaResolver>();
         services.AddScoped<IPrincipalAccessor, PrincipalAccessor>();
         services.AddSingleton<IVirtualRoleRepository, VirtualRoleRepository>();
         services.AddSingleton<ISynchronizedApplicationsRepository, SynchronizedApplicationsRepository>();

@@ -5,6 +5,8 @@ using System.Text.Json;
 using EPiServer.DalnonixIdentity;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DalnonixCmsOpal.Tests;
 
@@ -32,7 +34,25 @@ public sealed class HostFixture : IAsyncLifetime
         factory.WithWebHostBuilder(b => b
             .UseSetting("Dalnonix:IdentityStandIn:Url", "")
             .UseSetting("Dalnonix:Identity:Authority", Identity.Authority)
-            .UseSetting("Dalnonix:Cms:Mcp:Secret", secret));
+            .UseSetting("Dalnonix:Cms:Mcp:Secret", secret)
+            .ConfigureTestServices(s => s.AddHttpClient("OpalMediaDownload").ConfigurePrimaryHttpMessageHandler(() => new FileServer())));
+
+    /// <summary>Serves the media tests' files under http://media.test/ inside this process.</summary>
+    public sealed class FileServer : HttpMessageHandler
+    {
+        public static readonly byte[] Logo = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = request.RequestUri!.AbsolutePath switch
+            {
+                "/logo.png" => new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(Logo) },
+                "/moved.png" => new HttpResponseMessage(System.Net.HttpStatusCode.Redirect) { Headers = { Location = new Uri("http://localhost/logo.png") } },
+                _ => new HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
+            };
+            return Task.FromResult(response);
+        }
+    }
 
     /// <summary>Sends a JSON-RPC request to /mcp and returns the response's message.</summary>
     public async Task<(HttpResponseMessage Response, JsonElement Message)> Mcp(string method, object parameters, string? secret = Secret, WebApplicationFactory<Program>? factory = null)
