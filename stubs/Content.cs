@@ -21,6 +21,7 @@ namespace EPiServer
         T Get<T>(Guid contentGuid) where T : IContentData;
         T GetDefault<T>(ContentReference parentLink, int contentTypeID, CultureInfo? language = null) where T : IContentData;
         IEnumerable<T> GetLanguageBranches<T>(ContentReference contentLink) where T : IContentData;
+        T CreateLanguageBranch<T>(ContentReference contentLink, CultureInfo language) where T : IContentData;
         ContentReference Save(IContent content, SaveAction action);
         void MoveToWastebasket(ContentReference contentLink);
     }
@@ -95,6 +96,19 @@ namespace EPiServer
             }
         }
 
+        /// <summary>A writable, not yet saved copy of the master language version in the new language.</summary>
+        public T CreateLanguageBranch<T>(ContentReference contentLink, CultureInfo language) where T : IContentData
+        {
+            lock (_items)
+            {
+                var branch = (Find(contentLink.ToReferenceWithoutVersion(), null) ?? throw new ContentNotFoundException($"Content with id '{contentLink}' was not found.")).CreateWritableClone();
+                branch.ContentLink = contentLink.ToReferenceWithoutVersion();
+                branch.Language = language;
+                branch.Status = VersionStatus.NotCreated;
+                return (T)(object)branch;
+            }
+        }
+
         public ContentReference Save(IContent content, SaveAction action)
         {
             var data = (ContentData)content;
@@ -116,7 +130,7 @@ namespace EPiServer
                     : VersionStatus.CheckedOut;
                 if (stored.Status == VersionStatus.Published)
                 {
-                    foreach (var old in versions.Where(v => v.Status == VersionStatus.Published && Equals(v.Language, stored.Language)))
+                    foreach (var old in versions.Where(v => v.Status == VersionStatus.Published && Equals(v.Language, stored.Language) && v.Variation?.Key == stored.Variation?.Key))
                         old.Status = VersionStatus.PreviouslyPublished;
                 }
                 versions.RemoveAll(v => v.ContentLink.WorkID == workId);
@@ -178,7 +192,7 @@ namespace EPiServer
         {
             if (!_items.TryGetValue(contentLink.ID, out var versions)) return null;
             if (contentLink.WorkID != 0) return versions.FirstOrDefault(v => v.ContentLink.WorkID == contentLink.WorkID);
-            var branch = versions.Where(v => Equals(v.Language, language ?? versions[0].Language)).ToList();
+            var branch = versions.Where(v => Equals(v.Language, language ?? versions[0].Language) && v.Variation is null).ToList();
             return branch.LastOrDefault(v => v.Status == VersionStatus.Published) ?? branch.LastOrDefault();
         }
 
@@ -212,8 +226,6 @@ namespace EPiServer.DataAccess
     }
 }
 
-namespace EPiServer.Data.Entity { }
-
 namespace EPiServer.Web
 {
     public record PermanentLinkMap(ContentReference ContentReference, Guid Guid);
@@ -227,6 +239,41 @@ namespace EPiServer.Web
     public static class PermanentLinkUtility
     {
         public static string GetPermanentLinkVirtualPath(Guid contentGuid, string extension) => $"/link/{contentGuid:N}{extension}";
+    }
+}
+
+namespace EPiServer.Web.Routing
+{
+    public interface IUrlResolver
+    {
+        /// <summary>The address of the item's version in the language, or null when it has none.</summary>
+        string? GetUrl(ContentReference contentLink, string? language);
+    }
+
+    /// <summary>Builds addresses under the configured site URL from the route segments of the item and its parents.</summary>
+    public class UrlResolver(IContentRepository contentRepository, string siteUrl) : IUrlResolver
+    {
+        public string? GetUrl(ContentReference contentLink, string? language)
+        {
+            var segments = new List<string>();
+            for (var link = contentLink; !ContentReference.IsNullOrEmpty(link) && !link.CompareToIgnoreWorkID(ContentReference.RootPage);)
+            {
+                if (!contentRepository.TryGet<ContentData>(link.ToReferenceWithoutVersion(), out var content)) return null;
+                if (link.CompareToIgnoreWorkID(ContentReference.WasteBasket) || content is not PageData) return null;
+                segments.Insert(0, content.RouteSegment ?? Uri.EscapeDataString(content.Name.ToLowerInvariant().Replace(' ', '-')));
+                link = content.ParentLink;
+            }
+            var url = $"{siteUrl.TrimEnd('/')}/{language ?? "en"}/{string.Join('/', segments)}/";
+            return contentLink.WorkID == 0 ? url : $"{url}?version={contentLink.WorkID}";
+        }
+    }
+}
+
+namespace EPiServer
+{
+    public class Url(string url)
+    {
+        public override string ToString() => url;
     }
 }
 

@@ -4,6 +4,7 @@
 // CreateWritableClone deep-copies them.
 using System.Collections;
 using System.Globalization;
+using EPiServer.Data.Entity;
 using EPiServer.DataAbstraction;
 using EPiServer.SpecializedProperties;
 using EPiServer.VisualBuilder.Compositions;
@@ -36,6 +37,9 @@ namespace EPiServer.Core
         public override string ToString() => WorkID == 0 ? $"{ID}" : $"{ID}_{WorkID}";
     }
 
+    /// <summary>A reference to a page.</summary>
+    public class PageReference(ContentReference reference) : ContentReference(reference.ID, reference.WorkID, reference.ProviderName);
+
     public class SystemDefinition
     {
         public static SystemDefinition Current { get; } = new();
@@ -43,12 +47,6 @@ namespace EPiServer.Core
     }
 
     public enum VersionStatus { NotCreated, Rejected, CheckedOut, CheckedIn, Published, PreviouslyPublished, DelayedPublish, AwaitingApproval }
-
-    public interface IReadOnly
-    {
-        bool IsReadOnly { get; }
-        object CreateWritableClone();
-    }
 
     public interface IContentData
     {
@@ -101,6 +99,8 @@ namespace EPiServer.Core
         CultureInfo ILocale.Language => Language;
         public IEnumerable<CultureInfo> ExistingLanguages { get; set; } = [];
         public string? RouteSegment { get; set; }
+        /// <summary>The A/B variation this version belongs to; null on the default versions.</summary>
+        public ContentVariation? Variation { get; set; }
         public bool IsReadOnly { get; private set; }
 
         public Type GetOriginalType() => GetType();
@@ -118,6 +118,8 @@ namespace EPiServer.Core
             return clone;
         }
     }
+
+    public record ContentVariation(string Key, string DisplayName);
 
     public class PageData : ContentData { }
 
@@ -252,12 +254,14 @@ namespace EPiServer.Core
     public class ContentAreaItem
     {
         public ContentReference ContentLink { get; set; } = ContentReference.EmptyReference;
+        public Guid ContentGuid { get; set; }
         public BlockData? InlineBlock { get; set; }
-        public Dictionary<string, object> RenderSettings { get; set; } = new();
+        public Dictionary<string, string> RenderSettings { get; set; } = new();
 
         internal ContentAreaItem Copy() => new()
         {
             ContentLink = ContentLink,
+            ContentGuid = ContentGuid,
             InlineBlock = InlineBlock?.CreateWritableClone(),
             RenderSettings = new(RenderSettings)
         };
@@ -275,6 +279,15 @@ namespace EPiServer.Core
     public class ContentNotFoundException(string message) : EPiServerException(message);
 
     public class AccessDeniedException(string message) : EPiServerException(message);
+}
+
+namespace EPiServer.Data.Entity
+{
+    public interface IReadOnly
+    {
+        bool IsReadOnly { get; }
+        object CreateWritableClone();
+    }
 }
 
 namespace EPiServer.Core.Transfer

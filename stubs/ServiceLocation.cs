@@ -9,9 +9,11 @@ namespace EPiServer.ServiceLocation
     public enum ServiceInstanceScope { Transient, Scoped, Singleton }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class ServiceConfigurationAttribute(Type serviceType) : Attribute
+    public sealed class ServiceConfigurationAttribute : Attribute
     {
-        public Type ServiceType { get; } = serviceType;
+        public ServiceConfigurationAttribute() { }
+        public ServiceConfigurationAttribute(Type serviceType) => ServiceType = serviceType;
+        public Type ServiceType { get; set; } = null!;
         public ServiceInstanceScope Lifecycle { get; set; } = ServiceInstanceScope.Transient;
     }
 

@@ -7,13 +7,14 @@ using EPiServer.Security.Internal;
 using EPiServer.VisualBuilder;
 using EPiServer.VisualBuilder.Compositions;
 using EPiServer.Web;
+using EPiServer.Web.Routing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EPiServer.ServiceLocation;
 
 public static class CmsStandInServices
 {
-    public static IServiceCollection AddCmsStandIns(this IServiceCollection services, params string[] languages)
+    public static IServiceCollection AddCmsStandIns(this IServiceCollection services, string siteUrl, params string[] languages)
     {
         services.AddSingleton<IContentTypeRepository, ContentTypeRepository>();
         services.AddSingleton<ITabDefinitionRepository, TabDefinitionRepository>();
@@ -25,6 +26,7 @@ public static class CmsStandInServices
         services.AddSingleton<IPermanentLinkMapper>(sp => sp.GetRequiredService<ContentRepository>());
         services.AddSingleton<IBlockPropertyFactory>(sp => sp.GetRequiredService<ContentRepository>());
         services.AddSingleton<IContentModelUsage>(sp => sp.GetRequiredService<ContentRepository>());
+        services.AddSingleton<IUrlResolver>(sp => new UrlResolver(sp.GetRequiredService<IContentRepository>(), siteUrl));
         services.AddSingleton<IContentAccessEvaluator, ContentAccessEvaluator>();
         services.AddSingleton<ICompositionMapper, CompositionMapper>();
         services.AddSingleton<IBlueprintRepository, BlueprintRepository>();

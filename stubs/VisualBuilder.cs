@@ -48,6 +48,13 @@ namespace EPiServer.VisualBuilder
         private static PropertyData Layout(ContentData content) => content.Property.First(p => p is PropertyLayout);
     }
 
+    /// <summary>The node types of the rows and columns inside a section.</summary>
+    public static class LayoutStructureType
+    {
+        public const string Row = "row";
+        public const string Column = "column";
+    }
+
     public class ListBlueprintOptions
     {
         public static ListBlueprintOptions Default { get; } = new();
@@ -122,6 +129,8 @@ namespace EPiServer.VisualBuilder.Compositions
         public string NodeType { get; set; } = "";
         public string? Name { get; set; }
         public string? Key { get; set; }
+        /// <summary>The name of the content type the node holds, where the host has set it.</summary>
+        public string? Type { get; set; }
         public string? DisplayTemplateKey { get; set; }
         public IDictionary<string, string> DisplaySettings { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -150,6 +159,22 @@ namespace EPiServer.VisualBuilder.Compositions
     public class Composition : StructureNode
     {
         public Composition() => NodeType = "experience";
+
+        /// <summary>The layout as JSON, the form in which a layout property hands its value out.</summary>
+        public override string ToString() => System.Text.Json.JsonSerializer.Serialize(Outline(this));
+
+        private static Dictionary<string, object?> Outline(CompositionNode node)
+        {
+            var outline = new Dictionary<string, object?>
+            {
+                ["type"] = node is Composition ? "outline" : node.NodeType,
+                ["name"] = node.Name,
+                ["propertyBinding"] = node.Key is null ? null : $"UnstructuredData[{node.Key}]",
+                ["displaySettings"] = node.DisplaySettings
+            };
+            if (node is StructureNode structure) outline["nodes"] = structure.Nodes.Select(Outline).ToList();
+            return outline;
+        }
     }
 
     public class SectionNode : StructureNode

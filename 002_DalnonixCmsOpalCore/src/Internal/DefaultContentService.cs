@@ -710,6 +710,376 @@ internal class DefaultContentService : IContentService
     }
 
     /// <summary>
+    /// Reads the requested version, or the published one, in the requested language or the master
+    /// language, and returns its metadata with every non-metadata property.
+    /// </summary>
+    public Task<ContentGetResult> GetContentItemAsync(
+        Guid contentGuid,
+        int? contentVersion,
+        string? locale = null,
+        CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+
+        var permanentLink = _permanentLinkMapper.Find(contentGuid);
+        if (permanentLink == null)
+        {
+            return Task.FromResult(ContentGetResult.Failed("Content not found", "No content item exists with the specified key."));
+        }
+        if (!TryGetCulture(locale, out var cultureInfo))
+        {
+            return Task.FromResult(ContentGetResult.Failed("Invalid locale", $"The locale '{locale}' is not a valid culture code."));
+        }
+
+        var contentRef = permanentLink.ContentReference;
+        IContent content;
+        try
+        {
+            var versionRef = contentVersion is > 0 ? new ContentReference(contentRef.ID, contentVersion.Value, contentRef.ProviderName) : contentRef;
+            content = cultureInfo != null
+                ? _contentRepository.Get<IContent>(versionRef, cultureInfo)
+                : _contentRepository.Get<IContent>(versionRef);
+        }
+        catch (ContentNotFoundException)
+        {
+            return Task.FromResult(ContentGetResult.Failed("Content not found", cultureInfo != null && contentVersion is not > 0
+                ? DescribeMissingLanguageBranch(contentRef, cultureInfo)
+                : "The specified version does not exist for this content item."));
+        }
+        catch (AccessDeniedException)
+        {
+            return Task.FromResult(ContentGetResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+
+        if (!HasReadAccess(content))
+        {
+            return Task.FromResult(ContentGetResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+
+        var data = new Dictionary<string, object>
+        {
+            ["key"] = content.ContentGuid.ToString(),
+            ["name"] = content.Name,
+            ["contentType"] = _contentTypeRepository.Load(content.ContentTypeID)?.Name!,
+            ["locale"] = (content as ILocale)?.Language?.Name!,
+            ["parent"] = _permanentLinkMapper.Find(content.ParentLink)?.Guid.ToString()!,
+            ["version"] = content.ContentLink.WorkID,
+            ["status"] = DescribeSavedStatus(content),
+            ["properties"] = ReadProperties(content.Property, 0)
+        };
+        if ((content as ContentData)?.Variation is { } variation)
+        {
+            data["variation"] = variation.Key;
+        }
+        return Task.FromResult(ContentGetResult.Succeeded(data));
+    }
+
+    /// <summary>
+    /// Saves a new draft of the item in its language (the master language when none is given),
+    /// marked with the variation key, starting from the default version or from the newest version
+    /// of <paramref name="copyFromVariation"/>.
+    /// </summary>
+    public Task<ContentVariationResult> CreateContentVariationAsync(
+        Guid contentGuid,
+        string variation,
+        string displayName,
+        string? locale = null,
+        string? copyFromVariation = null,
+        CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+
+        var permanentLink = _permanentLinkMapper.Find(contentGuid);
+        if (permanentLink == null)
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Content not found", "No content item exists with the specified key."));
+        }
+        if (!TryGetCulture(locale, out var cultureInfo))
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Invalid locale", $"The locale '{locale}' is not a valid culture code."));
+        }
+
+        var contentRef = permanentLink.ContentReference;
+        IContent defaultVersion;
+        try
+        {
+            defaultVersion = cultureInfo != null
+                ? _contentRepository.Get<IContent>(contentRef, cultureInfo)
+                : _contentRepository.Get<IContent>(contentRef);
+        }
+        catch (ContentNotFoundException)
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Content not found", cultureInfo != null
+                ? DescribeMissingLanguageBranch(contentRef, cultureInfo)
+                : "The content item could not be loaded."));
+        }
+        catch (AccessDeniedException)
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+
+        if (!HasReadAccess(defaultVersion))
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+        if (defaultVersion is not PageData)
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Invalid content type", "Variations can only be created for pages and experiences, not for blocks or media."));
+        }
+
+        var language = (defaultVersion as ILocale)?.Language;
+        var branchVersions = _contentVersionRepository.List(contentRef).Where(v => Equals(v.Language, language)).ToList();
+        if (branchVersions.Any(v => string.Equals(v.Variation?.Key, variation, StringComparison.OrdinalIgnoreCase)))
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Variation already exists", $"A variation with the key '{variation}' already exists for this content item."));
+        }
+
+        var source = copyFromVariation == null
+            ? defaultVersion
+            : branchVersions.LastOrDefault(v => string.Equals(v.Variation?.Key, copyFromVariation, StringComparison.OrdinalIgnoreCase));
+        if (source == null)
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Variation not found", $"No variation with the key '{copyFromVariation}' exists for this content item."));
+        }
+
+        try
+        {
+            // The variation starts as a new version of the branch, so the default version is not touched.
+            var writableContent = (ContentData)((IReadOnly)source).CreateWritableClone();
+            writableContent.ContentLink = contentRef.ToReferenceWithoutVersion();
+            writableContent.Variation = new ContentVariation(variation, string.IsNullOrEmpty(displayName) ? variation : displayName);
+            var savedRef = _contentRepository.Save(writableContent, DataAccessSaveAction.CheckOut | DataAccessSaveAction.ForceNewVersion | DataAccessSaveAction.SkipValidation);
+
+            _logger.LogInformation("Created variation '{Variation}' of content {ContentGuid}", variation, contentGuid);
+            return Task.FromResult(ContentVariationResult.Succeeded(contentGuid, savedRef.WorkID.ToString(System.Globalization.CultureInfo.InvariantCulture), variation));
+        }
+        catch (AccessDeniedException)
+        {
+            return Task.FromResult(ContentVariationResult.Failed("Access denied", "You do not have permission to create a variation of this content item."));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to create variation '{Variation}' of content {ContentGuid}", variation, contentGuid);
+            return Task.FromResult(ContentVariationResult.Failed(
+                "Variation creation failed",
+                "An unexpected error occurred while creating the variation. Check server logs for details."));
+        }
+    }
+
+    /// <summary>
+    /// Writes the properties and the composition onto one version and saves it. Version 0 stands
+    /// for the published version: the newest reusable draft after it is updated instead when there
+    /// is one, and a locale the item has no branch in creates that branch. A reusable draft is
+    /// saved in place; any other version is saved as a new draft.
+    /// </summary>
+    public Task<ContentUpdateResult> UpdateContentItemAsync(
+        Guid contentGuid,
+        int contentVersion,
+        Dictionary<string, object?> properties,
+        JsonElement? composition = null,
+        bool allowNodeRemoval = false,
+        string? locale = null,
+        IReadOnlySet<string>? seededPropertyNames = null,
+        CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+
+        var permanentLink = _permanentLinkMapper.Find(contentGuid);
+        if (permanentLink == null)
+        {
+            return Task.FromResult(ContentUpdateResult.Failed("Content not found", "No content item exists with the specified key."));
+        }
+        if (!TryGetCulture(locale, out var cultureInfo))
+        {
+            return Task.FromResult(ContentUpdateResult.Failed("Invalid locale", $"The locale '{locale}' is not a valid culture code."));
+        }
+
+        var contentRef = permanentLink.ContentReference;
+        IContent content;
+        try
+        {
+            content = contentVersion > 0
+                ? _contentRepository.Get<IContent>(new ContentReference(contentRef.ID, contentVersion, contentRef.ProviderName))
+                : LoadVersionToUpdate(contentRef, cultureInfo);
+        }
+        catch (ContentNotFoundException)
+        {
+            return Task.FromResult(ContentUpdateResult.Failed("Content not found", "The specified version does not exist for this content item."));
+        }
+        catch (AccessDeniedException)
+        {
+            return Task.FromResult(ContentUpdateResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+
+        if (!HasReadAccess(content))
+        {
+            return Task.FromResult(ContentUpdateResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+
+        var writableContent = content is IReadOnly { IsReadOnly: true } readOnly ? (IContent)readOnly.CreateWritableClone() : content;
+        _propertyNotes.Clear();
+        foreach (var (name, value) in properties)
+        {
+            // The display name is the item's own name, not a property of its type.
+            if (string.Equals(name, "Name", StringComparison.OrdinalIgnoreCase))
+            {
+                writableContent.Name = value is JsonElement { ValueKind: JsonValueKind.String } text ? text.GetString()! : value?.ToString() ?? string.Empty;
+                continue;
+            }
+
+            var property = writableContent.Property[name];
+            if (property == null)
+            {
+                return Task.FromResult(ContentUpdateResult.Failed(
+                    "Invalid property",
+                    $"Property '{name}' does not exist on content type '{_contentTypeRepository.Load(writableContent.ContentTypeID)?.Name}'. Use paas_cms_get_content_data to see the item's properties."));
+            }
+
+            _propertyError = null;
+            if (!SetPropertyValue(property, name, value, contentGuid))
+            {
+                return Task.FromResult(ContentUpdateResult.Failed(
+                    "Invalid property value",
+                    _propertyError ?? $"The value given for property '{name}' could not be applied."));
+            }
+        }
+
+        CompositionChangeSummary? compositionChanges = null;
+        if (composition.HasValue)
+        {
+            var compositionError = ApplyComposition(writableContent, composition.Value, allowNodeRemoval, out compositionChanges);
+            if (compositionError != null)
+            {
+                return Task.FromResult(ContentUpdateResult.Failed("Invalid composition", compositionError));
+            }
+        }
+
+        try
+        {
+            var versionAction = writableContent is IVersionable versionable && IsReusableDraft(versionable.Status)
+                ? DataAccessSaveAction.ForceCurrentVersion
+                : DataAccessSaveAction.ForceNewVersion;
+            var savedRef = _contentRepository.Save(writableContent, DataAccessSaveAction.CheckOut | DataAccessSaveAction.SkipValidation | versionAction);
+            var savedVersion = savedRef.WorkID.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+            var reloaded = ReloadSavedContent(savedRef, cultureInfo, contentGuid);
+            var propertyResults = VerifyPersistedProperties(properties, reloaded, seededPropertyNames);
+            var notPersisted = propertyResults?.Where(r => r.Outcome == PropertyWriteOutcome.NotPersisted).Select(r => r.Name).ToList() ?? new List<string>();
+            if (notPersisted.Count > 0)
+            {
+                return Task.FromResult(ContentUpdateResult.FailedAfterSave(
+                    "Properties not persisted",
+                    BuildNotPersistedDetail(notPersisted, propertyResults!, contentGuid, savedVersion),
+                    contentGuid,
+                    savedVersion,
+                    propertyResults!));
+            }
+
+            _logger.LogInformation("Successfully updated content {ContentGuid}, saved as version {Version}", contentGuid, savedVersion);
+            return Task.FromResult(ContentUpdateResult.Succeeded(contentGuid, savedVersion, DescribeSavedStatus(reloaded ?? writableContent), compositionChanges, propertyResults));
+        }
+        catch (AccessDeniedException)
+        {
+            return Task.FromResult(ContentUpdateResult.Failed("Access denied", "You do not have permission to update this content item."));
+        }
+        catch (EPiServerException ex)
+        {
+            _logger.LogError(ex, "Failed to update content {ContentGuid}", contentGuid);
+            return Task.FromResult(ContentUpdateResult.Failed("Content update failed", ex.Message));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to update content {ContentGuid}", contentGuid);
+            return Task.FromResult(ContentUpdateResult.Failed(
+                "Content update failed",
+                "An unexpected error occurred while updating the content. Check server logs for details."));
+        }
+    }
+
+    /// <summary>
+    /// The version that an update with version 0 writes to: a new language branch when the item
+    /// has none in the requested language, else the newest reusable draft after the published
+    /// version, else the published version.
+    /// </summary>
+    private IContent LoadVersionToUpdate(ContentReference contentRef, System.Globalization.CultureInfo? cultureInfo)
+    {
+        if (cultureInfo != null && !_contentRepository.GetLanguageBranches<IContent>(contentRef).Any(c => Equals((c as ILocale)?.Language, cultureInfo)))
+        {
+            return _contentRepository.CreateLanguageBranch<IContent>(contentRef, cultureInfo);
+        }
+
+        var current = cultureInfo != null
+            ? _contentRepository.Get<IContent>(contentRef, cultureInfo)
+            : _contentRepository.Get<IContent>(contentRef);
+        var draft = _contentVersionRepository.List(contentRef)
+            .LastOrDefault(v => Equals(v.Language, (current as ILocale)?.Language) && v.Variation == null
+                && v.ContentLink.WorkID > current.ContentLink.WorkID && IsReusableDraft(v.Status));
+        return draft ?? current;
+    }
+
+    /// <summary>
+    /// Returns the address of the version on the website, or no preview when it has none.
+    /// </summary>
+    public Task<ContentPreviewResult> GetContentPreviewUrlAsync(
+        Guid contentGuid,
+        int contentVersion,
+        CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+
+        var permanentLink = _permanentLinkMapper.Find(contentGuid);
+        if (permanentLink == null)
+        {
+            return Task.FromResult(ContentPreviewResult.Failed("Content not found", "No content item exists with the specified key."));
+        }
+
+        var contentRef = permanentLink.ContentReference;
+        IContent content;
+        try
+        {
+            content = _contentRepository.Get<IContent>(new ContentReference(contentRef.ID, contentVersion, contentRef.ProviderName));
+        }
+        catch (ContentNotFoundException)
+        {
+            return Task.FromResult(ContentPreviewResult.Failed("Content not found", "The specified version does not exist for this content item."));
+        }
+        catch (AccessDeniedException)
+        {
+            return Task.FromResult(ContentPreviewResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+
+        if (!HasReadAccess(content))
+        {
+            return Task.FromResult(ContentPreviewResult.Failed("Access denied", "You do not have read access to this content item."));
+        }
+
+        var url = _urlResolver.GetUrl(content.ContentLink, (content as ILocale)?.Language?.Name);
+        var previews = url == null ? new List<ContentPreview>() : new List<ContentPreview> { new("Website", url) };
+        return Task.FromResult(ContentPreviewResult.Succeeded(contentGuid, contentVersion, previews));
+    }
+
+    /// <summary>
+    /// A missing locale gives no culture; an unknown culture name returns false.
+    /// </summary>
+    private static bool TryGetCulture(string? locale, out System.Globalization.CultureInfo? cultureInfo)
+    {
+        cultureInfo = null;
+        if (string.IsNullOrEmpty(locale))
+        {
+            return true;
+        }
+        try
+        {
+            cultureInfo = System.Globalization.CultureInfo.GetCultureInfo(locale);
+            return true;
+        }
+        catch (System.Globalization.CultureNotFoundException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Base types that render as full webpages: pages and experiences.
     /// </summary>
     private static bool IsPageLikeBaseType(ContentTypeBase baseType) =>
