@@ -14,7 +14,7 @@ namespace EPiServer.ServiceLocation;
 public static class CmsStartData
 {
     /// <summary>
-    /// Types: { Name: { Base, Properties: { name: type } } }. Content: [{ Guid, Type, Name, Language,
+    /// Types: { Name: { Base, Behaviors: [composition behavior], Properties: { name: type } } }. Content: [{ Guid, Type, Name, Language,
     /// Published, Properties: { name: text }, Sections: [{ Type, Name, Key, Properties }], Blueprint }].
     /// </summary>
     public static void SeedCmsStartData(this IServiceProvider services, IConfigurationSection section)
@@ -31,6 +31,7 @@ public static class CmsStartData
             {
                 Name = type.Key,
                 Base = bases[type["Base"] ?? "Page"],
+                CompositionBehaviors = type.GetSection("Behaviors").Get<List<CompositionBehavior>>() ?? new(),
                 PropertyDefinitions = type.GetSection("Properties").GetChildren().Select(p => new PropertyDefinition { Name = p.Key, TypeName = p.Value ?? "String" }).ToList()
             });
         }
