@@ -736,9 +736,7 @@ internal class DefaultContentService : IContentService
         try
         {
             var versionRef = contentVersion is > 0 ? new ContentReference(contentRef.ID, contentVersion.Value, contentRef.ProviderName) : contentRef;
-            content = cultureInfo != null
-                ? _contentRepository.Get<IContent>(versionRef, cultureInfo)
-                : _contentRepository.Get<IContent>(versionRef);
+            content = _contentRepository.Get<IContent>(versionRef, cultureInfo);
         }
         catch (ContentNotFoundException)
         {
@@ -803,9 +801,7 @@ internal class DefaultContentService : IContentService
         IContent defaultVersion;
         try
         {
-            defaultVersion = cultureInfo != null
-                ? _contentRepository.Get<IContent>(contentRef, cultureInfo)
-                : _contentRepository.Get<IContent>(contentRef);
+            defaultVersion = _contentRepository.Get<IContent>(contentRef, cultureInfo);
         }
         catch (ContentNotFoundException)
         {
@@ -1008,9 +1004,7 @@ internal class DefaultContentService : IContentService
             return _contentRepository.CreateLanguageBranch<IContent>(contentRef, cultureInfo);
         }
 
-        var current = cultureInfo != null
-            ? _contentRepository.Get<IContent>(contentRef, cultureInfo)
-            : _contentRepository.Get<IContent>(contentRef);
+        var current = _contentRepository.Get<IContent>(contentRef, cultureInfo);
         var draft = _contentVersionRepository.List(contentRef)
             .LastOrDefault(v => Equals(v.Language, (current as ILocale)?.Language) && v.Variation == null
                 && v.ContentLink.WorkID > current.ContentLink.WorkID && IsReusableDraft(v.Status));
