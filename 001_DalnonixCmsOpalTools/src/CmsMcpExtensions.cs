@@ -1,5 +1,5 @@
 /*
- * Registers the MCP server with a stateless HTTP transport and adds twenty tool classes. They
+ * Registers the MCP server with a stateless HTTP transport and adds twenty-one tool classes. They
  * cover content types, property groups, content items, previews, media upload, display templates
  * and blueprints. It returns the server builder, so callers can chain further setup such as
  * WithClientSecretAuthentication.
@@ -19,7 +19,7 @@ public static class CmsMcpExtensions
 {
     public static IMcpServerBuilder AddCmsMcpServer(this IServiceCollection services)
     {
-        // The same twenty classes are registered in AddCmsOpalTools in a slightly different order,
+        // The same twenty-one classes are registered in AddCmsOpalTools in a slightly different order,
         // so a tool added or removed here must be changed there too to keep both protocols in
         // step.
         return services.AddMcpServer()
@@ -43,6 +43,7 @@ public static class CmsMcpExtensions
             .WithTools<CreateDisplayTemplateTool>()
             .WithTools<UpdateDisplayTemplateTool>()
             .WithTools<ListBlueprintsTool>()
-            .WithTools<GetBlueprintTool>();
+            .WithTools<GetBlueprintTool>()
+            .WithTools<SaveBlueprintTool>();
     }
 }

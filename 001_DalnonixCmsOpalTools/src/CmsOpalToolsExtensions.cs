@@ -40,7 +40,8 @@ public static class CmsOpalToolsExtensions
             .AddOpalTool<UpdateDisplayTemplateTool>()
             .AddOpalTool<UploadMediaTool>()
             .AddOpalTool<ListBlueprintsTool>()
-            .AddOpalTool<GetBlueprintTool>();
+            .AddOpalTool<GetBlueprintTool>()
+            .AddOpalTool<SaveBlueprintTool>();
         // Returns the service collection rather than the tool builder, so callers go on with
         // ordinary service registrations.
         return services;

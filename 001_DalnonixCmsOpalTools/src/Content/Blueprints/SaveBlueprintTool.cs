@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Security.Claims;
 using System.Text.Json;
 using ModelContextProtocol;
+using ModelContextProtocol.Server;
 using Dalnonix.Cms.Opal.Core;
 using Dalnonix.Cms.Opal.Core.Services;
 using Dalnonix.Opal.Tools;
@@ -82,6 +83,7 @@ internal class SaveBlueprintTool
     }
 #endif
 
+    [McpServerTool(Name = ToolNames.SaveBlueprint)]
     [Description(ToolDescription)]
     public static async Task<string> Execute(
         ClaimsPrincipal user,
@@ -123,6 +125,11 @@ internal class SaveBlueprintTool
         CancellationToken cancellationToken)
     {
         userImpersonationService.Impersonate(user);
+
+        if (!userImpersonationService.IsAdmin(user))
+        {
+            throw new UnauthorizedAccessException("This operation requires the CmsAdmin role.");
+        }
 
         if (!Guid.TryParse(contentKey, out var guid))
         {
