@@ -30,6 +30,30 @@ public class ContentTypeTests(HostFixture host)
         var page = body.GetProperty("contentTypes").EnumerateArray().Single(t => t.GetProperty("key").GetString() == "ListPage");
         Assert.Equal("_page", page.GetProperty("baseType").GetString());
     }
+
+    [Fact]
+    public async Task ContentTypeDetails_WithRelatedTypes_MatchesDisplayTemplatesByTypeAndBase()
+    {
+        var (text, isError) = await host.CallTool("paas_cms_create_display_template", new
+        {
+            displayName = "Hero related", contentType = "HeroSection",
+            settings = """{"width":{"displayName":"Width","choices":{"narrow":"Narrow","wide":"Wide"}}}"""
+        });
+        Assert.False(isError, text);
+        (text, isError) = await host.CallTool("paas_cms_create_display_template", new { displayName = "Experience related", baseType = "Experience" });
+        Assert.False(isError, text);
+
+        var (status, body) = await host.Opal("paas_cms_get_content_type_details", new { contentTypeKey = "LandingExperience", includeRelatedTypes = true });
+        Assert.Equal(200, status);
+        var templates = body.GetProperty("displayTemplates");
+        var hero = templates.GetProperty("HeroSection").EnumerateArray().Single(t => t.GetProperty("displayName").GetString() == "Hero related");
+        Assert.Equal("HeroSection", hero.GetProperty("contentType").GetString());
+        Assert.Equal(2, hero.GetProperty("settings").GetProperty("width").GetInt32());
+        var experience = templates.GetProperty("LandingExperience").EnumerateArray().Single(t => t.GetProperty("displayName").GetString() == "Experience related");
+        Assert.Equal(JsonValueKind.Null, experience.GetProperty("contentType").ValueKind);
+        Assert.Equal("Experience", experience.GetProperty("baseType").GetString());
+        Assert.DoesNotContain(templates.GetProperty("HeroSection").EnumerateArray(), t => t.GetProperty("displayName").GetString() == "Experience related");
+    }
 }
 
 [Collection("host")]

@@ -185,7 +185,8 @@ public record ContentTypeBatchResult
 internal class ContentTypeService(
     IContentTypeRepository contentTypeRepository,
     IContentModelUsage contentModelUsage,
-    ILanguageBranchRepository languageBranchRepository) : IContentTypesService
+    ILanguageBranchRepository languageBranchRepository,
+    IDisplayTemplateRepository displayTemplateRepository) : IContentTypesService
 {
     private static readonly (string Name, ContentTypeBase Base)[] BaseTypes =
     [
@@ -262,7 +263,15 @@ internal class ContentTypeService(
             : all.Where(t => type.PropertyDefinitions.Any(p => p.ItemTypeReference?.ID == t.ID
                 || p.TypeName == t.Name || p.AllowedTypes.Contains(t.Name, StringComparer.OrdinalIgnoreCase)));
         var locales = languageBranchRepository.ListEnabled().Select(b => b.LanguageID).ToList();
-        return Task.FromResult(ContentTypeWithRelatedResult.Succeeded(ToDetails(type), related.Select(ToDetails).ToList(), locales));
+        // Templates bound to a type itself carry its name; those bound to its base carry none.
+        var templates = displayTemplateRepository.List().ToList();
+        var displayTemplates = related.Prepend(type)
+            .Select(t => (t.Name, Templates: templates.Where(d => d.ContentTypeID == t.ID || (d.ContentTypeID is null && d.BaseType == t.Base))
+                .Select(d => new DisplayTemplateSummary(d.Key, d.Name ?? d.Key, d.ContentTypeID is null ? null : t.Name, t.Base.ToString(), d.IsDefault,
+                    d.Settings.Count == 0 ? null : d.Settings.ToDictionary(s => s.Key, s => s.Choices.Count))).ToList()))
+            .Where(t => t.Templates.Count > 0)
+            .ToDictionary(t => t.Name, t => t.Templates);
+        return Task.FromResult(ContentTypeWithRelatedResult.Succeeded(ToDetails(type), related.Select(ToDetails).ToList(), locales, displayTemplates));
     }
 
     public Task<ContentTypeCreateResult> CreateContentTypeAsync(string key, string displayName, string? description, string baseType, string? properties, CancellationToken cancellationToken = default)
