@@ -8,7 +8,7 @@ using EPiServer.ServiceLocation;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddCmsStandIns(builder.Configuration["Dalnonix:SiteUrl"] ?? "", builder.Configuration.GetSection("Dalnonix:Languages").Get<string[]>() ?? ["en"]);
-builder.Services.AddServiceConfigurations(typeof(ITalroRiaTokenHelper).Assembly, typeof(CmsMcpExtensions).Assembly);
+builder.Services.AddServiceConfigurations(typeof(ITalroRiaTokenHelper).Assembly);
 builder.Services.AddMemoryCache();
 builder.Services.Configure<DalnonixIdentityOptions>(builder.Configuration.GetSection("Dalnonix:Identity"));
 builder.Services.AddCmsMcpServer().WithClientSecretAuthentication();

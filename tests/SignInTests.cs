@@ -38,6 +38,7 @@ public class SignInTests(HostFixture host)
     public async Task Opal_RefusesTokensWithoutAccessOrWithABadSignature()
     {
         var (status, body) = await host.Opal("paas_cms_list_content_types", new { }, instance: "another-instance");
+        Assert.Equal(400, status);
         Assert.Equal("Authorization failed", body.GetProperty("title").GetString());
 
         var forged = host.Identity.IssueToken("admin", new RsaSecurityKey(RSA.Create(2048)) { KeyId = "forged" });

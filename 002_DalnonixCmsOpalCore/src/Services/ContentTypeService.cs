@@ -1,3 +1,8 @@
+/*
+ * Lists, reads, creates, updates and deletes content types over the CMS content type repository.
+ * Reading with related types also returns the enabled locales and the display templates that
+ * match each type. Every method works synchronously and returns an already completed task.
+ */
 using EPiServer;
 using System.Text.Json;
 using EPiServer.DataAbstraction;
