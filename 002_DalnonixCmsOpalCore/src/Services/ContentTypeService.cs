@@ -263,10 +263,10 @@ internal class ContentTypeService(
         // Experiences hold sections and composition-enabled components; other types relate to the
         // types their properties reference.
         var all = contentTypeRepository.List().Where(t => t.ID != type.ID).ToList();
-        var related = type.Base == VisualBuilderContentTypeBase.Experience
+        var related = (type.Base == VisualBuilderContentTypeBase.Experience
             ? all.Where(t => t.Base == VisualBuilderContentTypeBase.Section || (t.Base == ContentTypeBase.Block && t.CompositionBehaviors.Count > 0))
             : all.Where(t => type.PropertyDefinitions.Any(p => p.ItemTypeReference?.ID == t.ID
-                || p.TypeName == t.Name || p.AllowedTypes.Contains(t.Name, StringComparer.OrdinalIgnoreCase)));
+                || p.TypeName == t.Name || p.AllowedTypes.Contains(t.Name, StringComparer.OrdinalIgnoreCase)))).ToList();
         var locales = languageBranchRepository.ListEnabled().Select(b => b.LanguageID).ToList();
         // Templates bound to a type itself carry its name; those bound to its base carry none.
         var templates = displayTemplateRepository.List().ToList();
