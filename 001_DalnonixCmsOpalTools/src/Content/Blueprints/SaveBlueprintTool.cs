@@ -126,11 +126,6 @@ internal class SaveBlueprintTool
     {
         userImpersonationService.Impersonate(user);
 
-        if (!userImpersonationService.IsAdmin(user))
-        {
-            throw new UnauthorizedAccessException("This operation requires the CmsAdmin role.");
-        }
-
         if (!Guid.TryParse(contentKey, out var guid))
         {
             throw new ToolExecutionException("Invalid content key", $"ContentKey must be a GUID. Received: '{contentKey}'.");
