@@ -125,7 +125,7 @@ namespace EPiServer
                 var stored = data.CreateWritableClone();
                 stored.ContentLink = new ContentReference(data.ContentLink.ID, workId, data.ContentLink.ProviderName);
                 stored.Status = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published
-                    : stored.StartPublish > DateTime.UtcNow && (action & (SaveAction.RequestApproval | SaveAction.DelayedPublish)) != 0 ? VersionStatus.DelayedPublish
+                    : (action & (SaveAction.Schedule | SaveAction.DelayedPublish)) != 0 ? VersionStatus.DelayedPublish
                     : action.HasFlag(SaveAction.RequestApproval) ? VersionStatus.AwaitingApproval
                     : VersionStatus.CheckedOut;
                 if (stored.Status == VersionStatus.Published)

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Dalnonix.Cms.Opal.Core.Services;
 using EPiServer;
 using EPiServer.Core;
 using Microsoft.Extensions.DependencyInjection;
@@ -90,10 +91,16 @@ public class ContentItemTests(HostFixture host)
     {
         var (key, version) = await CreatePage("Press", new { Title = "News" });
         Assert.Equal("draft", (await Get(new { contentKey = key, contentVersion = version })).GetProperty("status").GetString());
+        var repository = host.Services.GetRequiredService<IContentRepository>();
+        var link = repository.Get<IContent>(Guid.Parse(key)).ContentLink;
+        Assert.Equal(VersionStatus.CheckedOut, Assert.Single(host.Services.GetRequiredService<IContentVersionRepository>().List(link)).Status);
 
         var (status, body) = await host.Opal("paas_cms_publish_content_item", new { ContentKey = key, ContentVersion = version, DelayPublishUntil = "2001-01-01T00:00:00Z" });
         Assert.Equal(400, status);
         Assert.Equal("Invalid publish date", body.GetProperty("title").GetString());
+        (status, body) = await host.Opal("paas_cms_publish_content_item", new { ContentKey = key, ContentVersion = version, DelayPublishUntil = "2099-01-01T00:00:00Z" });
+        Assert.Equal("scheduled", body.GetProperty("status").GetString());
+        Assert.Equal(VersionStatus.DelayedPublish, ((IVersionable)repository.Get<IContent>(new ContentReference(link.ID, int.Parse(body.GetProperty("contentVersion").GetString()!)))).Status);
 
         (status, body) = await host.Opal("paas_cms_publish_content_item", new { ContentKey = key, ContentVersion = version });
         Assert.Equal(200, status);
@@ -153,7 +160,7 @@ public class ContentItemTests(HostFixture host)
     }
 
     [Fact]
-    public async Task UnknownContentOrProperty_GivesItsError()
+    public async Task UnknownContentPropertyOrLocale_GivesItsError()
     {
         var (status, body) = await host.Opal("paas_cms_get_content_data", new { ContentKey = Guid.NewGuid().ToString() });
         Assert.Equal(400, status);
@@ -162,5 +169,9 @@ public class ContentItemTests(HostFixture host)
         var (text, isError) = await host.CallTool("paas_cms_update_content_item", new { contentKey = AboutUs, contentVersion = 0, properties = """{"Subtitle":"x"}""" });
         Assert.True(isError);
         Assert.Contains("Invalid property: Property 'Subtitle' does not exist on content type 'StandardPage'", text);
+
+        using var scope = host.Services.CreateScope();
+        var created = await scope.ServiceProvider.GetRequiredService<IContentService>().CreateContentItemAsync("StandardPage", "No locale", null, null, null);
+        Assert.Equal("Invalid locale", created.ErrorTitle);
     }
 }

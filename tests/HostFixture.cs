@@ -48,6 +48,9 @@ public sealed class HostFixture : IAsyncLifetime
             {
                 "/logo.png" => new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(Logo) },
                 "/moved.png" => new HttpResponseMessage(System.Net.HttpStatusCode.Redirect) { Headers = { Location = new Uri("http://localhost/logo.png") } },
+                "/hop.png" => new HttpResponseMessage(System.Net.HttpStatusCode.Redirect) { Headers = { Location = new Uri("http://cdn.test/files/start.png") } },
+                "/files/start.png" => new HttpResponseMessage(System.Net.HttpStatusCode.Redirect) { Headers = { Location = new Uri("cdn-logo.png", UriKind.Relative) } },
+                "/files/cdn-logo.png" when request.RequestUri.Host == "cdn.test" => new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(Logo) },
                 _ => new HttpResponseMessage(System.Net.HttpStatusCode.NotFound)
             };
             return Task.FromResult(response);

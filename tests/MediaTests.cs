@@ -24,6 +24,9 @@ public class MediaTests(HostFixture host)
         var (status, body) = await host.Opal("paas_cms_upload_media", new { fileUrl = "http://media.test/logo.png", fileName = "logo.png", displayName = "Company logo" });
         Assert.Equal(200, status);
         Assert.Equal("Company logo", body.GetProperty("displayName").GetString());
+
+        (status, body) = await host.Opal("paas_cms_upload_media", new { fileUrl = "http://media.test/hop.png", fileName = "logo.png" });
+        Assert.Equal(200, status);
     }
 
     [Theory]

@@ -253,11 +253,12 @@ internal class DefaultContentService : IContentService
         System.Globalization.CultureInfo cultureInfo;
         try
         {
-            // An unknown culture name throws CultureNotFoundException, which becomes an "Invalid
-            // locale" failure before anything is written.
-            cultureInfo = System.Globalization.CultureInfo.GetCultureInfo(locale);
+            // An unknown culture name throws CultureNotFoundException and a null locale
+            // ArgumentNullException; both become an "Invalid locale" failure before anything is
+            // written.
+            cultureInfo = System.Globalization.CultureInfo.GetCultureInfo(locale!);
         }
-        catch (System.Globalization.CultureNotFoundException)
+        catch (Exception ex) when (ex is System.Globalization.CultureNotFoundException or ArgumentNullException)
         {
             return Task.FromResult(ContentCreateResult.Failed(
                 "Invalid locale",
@@ -277,13 +278,11 @@ internal class DefaultContentService : IContentService
                 routable.RouteSegment = routeSegment;
             }
 
-            // The flags are combined into one save action; SkipValidation lets an item with empty
-            // required properties be stored. The returned reference carries the WorkID of the
-            // version written, which is reported as the content version.
-            var newRef = _contentRepository.Save(newContent, DataAccessSaveAction.Schedule
-                                                          | DataAccessSaveAction.ForceCurrentVersion
-                                                          | DataAccessSaveAction.SkipValidation
-                                                          | DataAccessSaveAction.DelayedPublish);
+            // The flags are combined into one save action that stores a plain draft; SkipValidation
+            // lets an item with empty required properties be stored. The returned reference carries
+            // the WorkID of the version written, which is reported as the content version.
+            var newRef = _contentRepository.Save(newContent, DataAccessSaveAction.ForceCurrentVersion
+                                                          | DataAccessSaveAction.SkipValidation);
 
             _logger.LogInformation(
                 "Successfully created empty draft content of type '{ContentType}' with GUID {ContentGuid}",
@@ -602,9 +601,9 @@ internal class DefaultContentService : IContentService
                 // UtcDateTime converts away the offset. For example, 10:00 at +02:00 is stored as
                 // 08:00 UTC.
                 versionable.StartPublish = delayPublishUntil.Value.UtcDateTime;
-                // Scheduling saves with RequestApproval instead of Publish, and the result reports
-                // the status "scheduled".
-                workId = _contentRepository.Save(writableContent, DataAccessSaveAction.RequestApproval | DataAccessSaveAction.ForceNewVersion);
+                // Scheduling saves with Schedule instead of Publish, so the version is published at
+                // StartPublish, and the result reports the status "scheduled".
+                workId = _contentRepository.Save(writableContent, DataAccessSaveAction.Schedule | DataAccessSaveAction.ForceNewVersion);
                 _logger.LogInformation("Successfully scheduled content {ContentGuid} version {Version} for publish at {PublishDate}", contentGuid, contentVersion, delayPublishUntil.Value);
                 return Task.FromResult(ContentPublishResult.Succeeded(contentGuid, workId.WorkID.ToString(System.Globalization.CultureInfo.InvariantCulture), "scheduled"));
             }

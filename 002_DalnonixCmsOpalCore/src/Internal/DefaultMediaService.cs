@@ -139,7 +139,7 @@ internal class DefaultMediaService(
 
             // The HttpClient is configured not to follow redirects on its own. Each hop is followed
             // by hand, checking every destination, until a non-redirect response comes back. Relative
-            // redirect targets are resolved against the requested URL.
+            // redirect targets are resolved against the URL of the current hop.
             if (WasServedFromSomewhereElse(response, fileUri))
             {
                 response.Dispose();
@@ -153,6 +153,7 @@ internal class DefaultMediaService(
             // failure.
             int redirectsFollowed = 0;
             const int maxRedirects = 5;
+            Uri currentUri = fileUri;
             // Only 301, 302, 307 and 308 are followed; other 3xx codes such as 303 go straight to
             // the status check and fail.
             while (redirectsFollowed < maxRedirects
@@ -167,13 +168,14 @@ internal class DefaultMediaService(
                     break;
                 }
 
-                // A relative Location such as /b/x keeps the scheme and host of fileUri and
+                // A relative Location such as /b/x keeps the scheme and host of the current hop and
                 // replaces its path.
-                Uri redirectUri = location.IsAbsoluteUri ? location : new Uri(fileUri, location);
+                Uri redirectUri = location.IsAbsoluteUri ? location : new Uri(currentUri, location);
                 // An absolute Location can name any scheme, so the scheme is checked again on
                 // every hop.
                 if (redirectUri.Scheme != Uri.UriSchemeHttp && redirectUri.Scheme != Uri.UriSchemeHttps)
                 {
+                    response.Dispose();
                     return MediaUploadResult.Failed(
                         "Invalid redirect",
                         "Redirect target uses an unsupported scheme.");
@@ -181,6 +183,7 @@ internal class DefaultMediaService(
 
                 if (await IsPrivateOrReservedHostAsync(redirectUri))
                 {
+                    response.Dispose();
                     return MediaUploadResult.Failed(
                         "Invalid redirect",
                         "Redirect target points to a private or reserved address.");
@@ -198,8 +201,11 @@ internal class DefaultMediaService(
                     return RedirectFollowedByTheClient;
                 }
 
+                currentUri = redirectUri;
                 redirectsFollowed++;
             }
+
+            using HttpResponseMessage finalResponse = response;
 
             // Any final status outside 2xx throws HttpRequestException, which is caught below as a
             // download failure.
@@ -378,7 +384,7 @@ internal class DefaultMediaService(
         return false;
     }
 
-    private static bool IsPrivateOrReservedIp(IPAddress ip)
+    internal static bool IsPrivateOrReservedIp(IPAddress ip)
     {
         // Unwrap IPv4-mapped IPv6 (e.g. ::ffff:127.0.0.1) so the IPv4 checks apply.
         if (ip.IsIPv4MappedToIPv6)

@@ -222,12 +222,12 @@ internal class CreateContentVariationParameters
     public string? Locale { get; set; }
 
     /// <summary>
-    /// Same character pattern as Variation, but capped at 50 characters instead of 255, so a source
-    /// key longer than 50 is rejected here.
+    /// Same character pattern and length as Variation, so any existing variation key can be the
+    /// source.
     /// </summary>
     [RegularExpression(@"^[A-Za-z][_0-9A-Za-z]+$", ErrorMessage = "CopyFromVariation key must start with a letter and contain only letters, numbers, and underscores.")]
     [MinLength(2)]
-    [MaxLength(50)]
+    [MaxLength(255)]
     [Description("The variation key to copy properties from when creating this new variation. If not specified, the new variation starts empty (inheriting from the default version). Use this when you want the new variation to start with the same property values as an existing variation (e.g., 'VariantA').")]
     public string? CopyFromVariation { get; set; }
 }
