@@ -28,8 +28,7 @@ namespace Dalnonix.Cms.Opal.Tools.Content.Styles;
 internal class CreateDisplayTemplateTool
 {
     /// <summary>
-    /// This holds the same text as the Description attributes on both entry points. Changing one
-    /// without the others makes the two entry points describe the tool differently.
+    /// The Description of both entry points.
     /// </summary>
     private const string ToolDescription = "Creates a new display template in the CMS. Display templates define visual styles and layouts for rendering content types.\r\n\r\nSettings are optional configuration options that editors can choose from when applying the template. Each setting has a key and a set of choices.\r\n\r\nExample settings:\r\n{\"TextAlignment\": {\"displayName\": \"Text Alignment\", \"choices\": {\"left\": \"Left\", \"center\": \"Center\", \"right\": \"Right\"}}}";
 
@@ -57,17 +56,15 @@ internal class CreateDisplayTemplateTool
     /// </summary>
     [OpalTool(Name = "paas_cms_create_display_template")]
     [OpalAuthorization("TalroRia", "default", true)]
-    [Description("Creates a new display template in the CMS. Display templates define visual styles and layouts for rendering content types.\r\n\r\nSettings are optional configuration options that editors can choose from when applying the template. Each setting has a key and a set of choices.\r\n\r\nExample settings:\r\n{\"TextAlignment\": {\"displayName\": \"Text Alignment\", \"choices\": {\"left\": \"Left\", \"center\": \"Center\", \"right\": \"Right\"}}}")]
+    [Description(ToolDescription)]
     public async Task<object> ExecuteAsync(CreateDisplayTemplateParameters parameters, OpalToolContext context)
     {
-        (ClaimsPrincipal, string) tuple = await _talroRiaTokenHelper.Authorize(context.AuthorizationData);
-        var item = tuple.Item1;
-        var item2 = tuple.Item2;
+        var (user, authorizationError) = await _talroRiaTokenHelper.Authorize(context.AuthorizationData);
         // A non-null second element is the authorization error message, and the principal from the
         // first element is then ignored.
-        if (item2 != null)
+        if (authorizationError is not null)
         {
-            return OpalProblem.AuthorizationFailed(item2);
+            return OpalProblem.AuthorizationFailed(authorizationError);
         }
 
         try
@@ -75,15 +72,15 @@ internal class CreateDisplayTemplateTool
             // The settings dictionary is serialized back into one JsonElement object, so
             // ExecuteCore sees the same shape that the MCP entry gets from parsing its string.
             // Absent settings stay null.
-            return await ExecuteCore(item, _userImpersonationService, _displayTemplateService, parameters.DisplayName, parameters.Key, parameters.NodeType, parameters.BaseType, parameters.ContentType, parameters.IsDefault, parameters.Settings != null ? JsonSerializer.SerializeToElement(parameters.Settings) : ((JsonElement?)null), context.CancellationToken);
+            return await ExecuteCore(user!, _userImpersonationService, _displayTemplateService, parameters.DisplayName, parameters.Key, parameters.NodeType, parameters.BaseType, parameters.ContentType, parameters.IsDefault, parameters.Settings != null ? JsonSerializer.SerializeToElement(parameters.Settings) : ((JsonElement?)null), context.CancellationToken);
         }
         catch (UnauthorizedAccessException ex)
         {
             return OpalProblem.AccessDenied(ex.Message);
         }
-        catch (ToolExecutionException ex2)
+        catch (ToolExecutionException ex)
         {
-            return OpalProblem.Create(ex2.Title, ex2.Detail);
+            return OpalProblem.Create(ex.Title, ex.Detail);
         }
     }
 
@@ -92,7 +89,7 @@ internal class CreateDisplayTemplateTool
     /// as McpException; a service failure becomes "Title: Detail".
     /// </summary>
     [McpServerTool(Name = "paas_cms_create_display_template")]
-    [Description("Creates a new display template in the CMS. Display templates define visual styles and layouts for rendering content types.\r\n\r\nSettings are optional configuration options that editors can choose from when applying the template. Each setting has a key and a set of choices.\r\n\r\nExample settings:\r\n{\"TextAlignment\": {\"displayName\": \"Text Alignment\", \"choices\": {\"left\": \"Left\", \"center\": \"Center\", \"right\": \"Right\"}}}")]
+    [Description(ToolDescription)]
     public static async Task<string> Execute(ClaimsPrincipal user, IUserImpersonationService userImpersonationService, IDisplayTemplateService displayTemplateService, [Description("The human-readable display name for the template.")] string displayName, [Description("Optional unique key for the template. If omitted, a key is generated from the display name.")] string? key = null, [Description("Optional layout node type. Valid values: 'experience', 'section', 'row', 'column'.")] string? nodeType = null, [Description("Optional content base type. Valid values: 'Section', 'Experience'.")] string? baseType = null, [Description("Optional content type key this template applies to.")] string? contentType = null, [Description("Whether this is the default template for the specified scope.")] bool? isDefault = null, [Description("Optional settings as a JSON object. Each key is a setting key with 'displayName' and 'choices' fields.")] string? settings = null, CancellationToken cancellationToken = default(CancellationToken))
     {
         JsonElement? parsedSettings = null;
@@ -122,9 +119,9 @@ internal class CreateDisplayTemplateTool
         {
             throw new McpException(ex.Message);
         }
-        catch (ToolExecutionException ex2)
+        catch (ToolExecutionException ex)
         {
-            throw new McpException(ex2.Title + ": " + ex2.Detail);
+            throw new McpException(ex.Title + ": " + ex.Detail);
         }
     }
 

@@ -29,8 +29,12 @@ namespace Dalnonix.Cms.Opal.Tools.Content.Styles;
 internal class GetDisplayTemplateTool
 {
     /// <summary>
-    /// This holds the same text as both Description attributes, so any change to the response shape
-    /// must be made in all three places.
+    /// Maximum number of display template keys that may be requested in a single batch call.
+    /// </summary>
+    private const int MaxBatchSize = 20;
+
+    /// <summary>
+    /// The Description of both entry points.
     /// </summary>
     private const string ToolDescription = "Gets full details of one or more display templates by key, including all settings and choices.\r\nDisplay templates define how content is visually presented in the CMS.\r\n\r\n# Requirements:\r\n- Provide either Key (single) or Keys (comma-separated list for batch lookup, max 20).\r\n\r\nExample response (single key) — returns the template object directly:\r\n{\r\n  \"key\": \"HeroBlockWide\",\r\n  \"name\": \"Wide Hero\",\r\n  \"nodeType\": null,\r\n  \"baseType\": \"Block\",\r\n  \"contentType\": \"HeroComponent\",\r\n  \"isDefault\": false,\r\n  \"settings\": [\r\n    { \"key\": \"TextAlignment\", \"name\": \"Text Alignment\", \"choices\": [{ \"key\": \"left\", \"name\": \"Left\" }] }\r\n  ]\r\n}\r\n\r\nWhen Keys is used, the response is wrapped: { \"displayTemplates\": [ ... ] }.\r\nWhen some keys are not found: { \"displayTemplates\": [ ... ], \"notFound\": [\"KeyX\"] }.";
 
@@ -56,31 +60,29 @@ internal class GetDisplayTemplateTool
     /// exception types map to problem objects, and all others propagate.
     /// </summary>
     [OpalTool(Name = "paas_cms_get_display_template")]
-    [Description("Gets full details of one or more display templates by key, including all settings and choices.\r\nDisplay templates define how content is visually presented in the CMS.\r\n\r\n# Requirements:\r\n- Provide either Key (single) or Keys (comma-separated list for batch lookup, max 20).\r\n\r\nExample response (single key) — returns the template object directly:\r\n{\r\n  \"key\": \"HeroBlockWide\",\r\n  \"name\": \"Wide Hero\",\r\n  \"nodeType\": null,\r\n  \"baseType\": \"Block\",\r\n  \"contentType\": \"HeroComponent\",\r\n  \"isDefault\": false,\r\n  \"settings\": [\r\n    { \"key\": \"TextAlignment\", \"name\": \"Text Alignment\", \"choices\": [{ \"key\": \"left\", \"name\": \"Left\" }] }\r\n  ]\r\n}\r\n\r\nWhen Keys is used, the response is wrapped: { \"displayTemplates\": [ ... ] }.\r\nWhen some keys are not found: { \"displayTemplates\": [ ... ], \"notFound\": [\"KeyX\"] }.")]
+    [Description(ToolDescription)]
     [OpalAuthorization("TalroRia", "default", true)]
     public async Task<object> ExecuteAsync(GetDisplayTemplateParameters parameters, OpalToolContext context)
     {
-        (ClaimsPrincipal, string) tuple = await _talroRiaTokenHelper.Authorize(context.AuthorizationData);
-        var item = tuple.Item1;
-        var item2 = tuple.Item2;
-        if (item2 != null)
+        var (user, authorizationError) = await _talroRiaTokenHelper.Authorize(context.AuthorizationData);
+        if (authorizationError is not null)
         {
-            return OpalProblem.AuthorizationFailed(item2);
+            return OpalProblem.AuthorizationFailed(authorizationError);
         }
 
         try
         {
             // Key and Keys are passed raw; trimming, splitting and de-duplication all happen in
             // ExecuteCore.
-            return await ExecuteCore(item, _userImpersonationService, _displayTemplateService, parameters.Key, parameters.Keys, context.CancellationToken);
+            return await ExecuteCore(user!, _userImpersonationService, _displayTemplateService, parameters.Key, parameters.Keys, context.CancellationToken);
         }
         catch (UnauthorizedAccessException ex)
         {
             return OpalProblem.AccessDenied(ex.Message);
         }
-        catch (ToolExecutionException ex2)
+        catch (ToolExecutionException ex)
         {
-            return OpalProblem.Create(ex2.Title, ex2.Detail);
+            return OpalProblem.Create(ex.Title, ex.Detail);
         }
     }
 
@@ -89,7 +91,7 @@ internal class GetDisplayTemplateTool
     /// or wrapped, is serialized with default options.
     /// </summary>
     [McpServerTool(Name = "paas_cms_get_display_template")]
-    [Description("Gets full details of one or more display templates by key, including all settings and choices.\r\nDisplay templates define how content is visually presented in the CMS.\r\n\r\n# Requirements:\r\n- Provide either Key (single) or Keys (comma-separated list for batch lookup, max 20).\r\n\r\nExample response (single key) — returns the template object directly:\r\n{\r\n  \"key\": \"HeroBlockWide\",\r\n  \"name\": \"Wide Hero\",\r\n  \"nodeType\": null,\r\n  \"baseType\": \"Block\",\r\n  \"contentType\": \"HeroComponent\",\r\n  \"isDefault\": false,\r\n  \"settings\": [\r\n    { \"key\": \"TextAlignment\", \"name\": \"Text Alignment\", \"choices\": [{ \"key\": \"left\", \"name\": \"Left\" }] }\r\n  ]\r\n}\r\n\r\nWhen Keys is used, the response is wrapped: { \"displayTemplates\": [ ... ] }.\r\nWhen some keys are not found: { \"displayTemplates\": [ ... ], \"notFound\": [\"KeyX\"] }.")]
+    [Description(ToolDescription)]
     public static async Task<string> Execute(ClaimsPrincipal user, IUserImpersonationService userImpersonationService, IDisplayTemplateService displayTemplateService, [Description("The unique key of a single display template to retrieve.")] string? key = null, [Description("Comma-separated list of display template keys to fetch in a single batch request (max 20).")] string? keys = null, CancellationToken cancellationToken = default(CancellationToken))
     {
         try
@@ -100,9 +102,9 @@ internal class GetDisplayTemplateTool
         {
             throw new McpException(ex.Message);
         }
-        catch (ToolExecutionException ex2)
+        catch (ToolExecutionException ex)
         {
-            throw new McpException(ex2.Title + ": " + ex2.Detail);
+            throw new McpException(ex.Title + ": " + ex.Detail);
         }
     }
 
@@ -120,18 +122,17 @@ internal class GetDisplayTemplateTool
 
         // The set removes duplicates without regard to case, while the list keeps the order and
         // casing of each key as first seen. The list is what gets sent to the service.
-        HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         List<string> list = new List<string>();
         // This flag records whether Keys contributed any entry, and it alone decides between the
         // single and batch paths.
-        bool flag = false;
-        string item;
+        bool keysGiven = false;
         // Key is trimmed and ignored when blank, so "  " behaves as if no key was given.
         if (!string.IsNullOrWhiteSpace(key))
         {
-            item = key.Trim();
-            hashSet.Add(item);
-            list.Add(item);
+            string trimmedKey = key.Trim();
+            seenKeys.Add(trimmedKey);
+            list.Add(trimmedKey);
         }
 
         if (!string.IsNullOrWhiteSpace(keys))
@@ -139,16 +140,15 @@ internal class GetDisplayTemplateTool
             // Entries are trimmed before empty ones are removed. For example, " A, ,b ,a" yields
             // "A", "b", "a". The final "a" is then dropped by the set because "A" was already
             // seen.
-            string[] array = keys.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            foreach (string item2 in array)
+            foreach (string entry in keys.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 // The flag is set for every entry, duplicates included. For example, Key "A" with
                 // Keys "a" leaves a list of only "A", but the flag is true, so the batch path and
                 // the wrapped response are used.
-                flag = true;
-                if (hashSet.Add(item2))
+                keysGiven = true;
+                if (seenKeys.Add(entry))
                 {
-                    list.Add(item2);
+                    list.Add(entry);
                 }
             }
         }
@@ -161,14 +161,14 @@ internal class GetDisplayTemplateTool
 
         // The limit counts unique keys after merging, and Key counts toward it. For example, Key
         // plus 24 Keys entries, of which 5 repeat earlier keys, leaves 20 keys and passes.
-        if (list.Count > 20)
+        if (list.Count > MaxBatchSize)
         {
-            throw new ToolExecutionException("Too many display template keys", $"Maximum batch size is {20}, but {list.Count} keys were provided.");
+            throw new ToolExecutionException("Too many display template keys", $"Maximum batch size is {MaxBatchSize}, but {list.Count} keys were provided.");
         }
 
         // Only this path returns the template object unwrapped. The null-forgiving operator relies
         // on a successful result always carrying a Template.
-        if (list.Count == 1 && !flag)
+        if (list.Count == 1 && !keysGiven)
         {
             var displayTemplateGetResult = await displayTemplateService.GetDisplayTemplateAsync(list[0], cancellationToken);
             if (!displayTemplateGetResult.Success)

@@ -26,7 +26,7 @@ namespace Dalnonix.Cms.Opal.Tools.Content.Styles;
 internal class ListDisplayTemplatesTool
 {
     /// <summary>
-    /// This holds the same text as both Description attributes.
+    /// The Description of both entry points.
     /// </summary>
     private const string ToolDescription = "Lists all display templates registered in the CMS. Display templates define visual styles and layouts for rendering content types.";
 
@@ -51,29 +51,27 @@ internal class ListDisplayTemplatesTool
     /// the cancellation token from the context.
     /// </summary>
     [OpalTool(Name = "paas_cms_list_display_templates")]
-    [Description("Lists all display templates registered in the CMS. Display templates define visual styles and layouts for rendering content types.")]
+    [Description(ToolDescription)]
     [OpalAuthorization("TalroRia", "default", true)]
     public async Task<object> ExecuteAsync(ListDisplayTemplatesParameters parameters, OpalToolContext context)
     {
-        (ClaimsPrincipal, string) tuple = await _talroRiaTokenHelper.Authorize(context.AuthorizationData);
-        var item = tuple.Item1;
-        var item2 = tuple.Item2;
-        if (item2 != null)
+        var (user, authorizationError) = await _talroRiaTokenHelper.Authorize(context.AuthorizationData);
+        if (authorizationError is not null)
         {
-            return OpalProblem.AuthorizationFailed(item2);
+            return OpalProblem.AuthorizationFailed(authorizationError);
         }
 
         try
         {
-            return await ExecuteCore(item, _userImpersonationService, _displayTemplateService, context.CancellationToken);
+            return await ExecuteCore(user!, _userImpersonationService, _displayTemplateService, context.CancellationToken);
         }
         catch (UnauthorizedAccessException ex)
         {
             return OpalProblem.AccessDenied(ex.Message);
         }
-        catch (ToolExecutionException ex2)
+        catch (ToolExecutionException ex)
         {
-            return OpalProblem.Create(ex2.Title, ex2.Detail);
+            return OpalProblem.Create(ex.Title, ex.Detail);
         }
     }
 
@@ -82,7 +80,7 @@ internal class ListDisplayTemplatesTool
     /// takes no filters.
     /// </summary>
     [McpServerTool(Name = "paas_cms_list_display_templates")]
-    [Description("Lists all display templates registered in the CMS. Display templates define visual styles and layouts for rendering content types.")]
+    [Description(ToolDescription)]
     public static async Task<string> Execute(ClaimsPrincipal user, IUserImpersonationService userImpersonationService, IDisplayTemplateService displayTemplateService, CancellationToken cancellationToken = default(CancellationToken))
     {
         try
@@ -93,9 +91,9 @@ internal class ListDisplayTemplatesTool
         {
             throw new McpException(ex.Message);
         }
-        catch (ToolExecutionException ex2)
+        catch (ToolExecutionException ex)
         {
-            throw new McpException(ex2.Title + ": " + ex2.Detail);
+            throw new McpException(ex.Title + ": " + ex.Detail);
         }
     }
 
