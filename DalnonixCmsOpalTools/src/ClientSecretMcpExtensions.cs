@@ -10,6 +10,7 @@ using EPiServer.Security.Internal;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
+using Dalnonix.Cms.Opal.Tools.Authentication;
 using Dalnonix.Cms.Opal.Tools.Authentication.ClientSecret;
 
 namespace Dalnonix.Cms.Opal.Tools;
@@ -25,18 +26,18 @@ public static class ClientSecretMcpExtensions
 
         services.AddAuthentication()
             .AddScheme<AuthenticationSchemeOptions, McpClientSecretHandler>(
-                "mcp-client-secret", _ => { });
+                McpDefaults.McpClientSecretScheme, _ => { });
 
         services.TryIntercept<ISynchronizedApplicationsRepository>((sp, inner) =>
             new McpApplicationsRepository(inner,
                 sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<McpClientSecretOptions>>()));
 
         services.AddAuthorizationBuilder()
-            .AddPolicy("McpClientSecret", policy =>
+            .AddPolicy(McpDefaults.McpClientSecretPolicy, policy =>
             {
                 // Tying the policy to this scheme makes endpoints that use it authenticate with
                 // the client-secret handler instead of the default scheme.
-                policy.AuthenticationSchemes.Add("mcp-client-secret");
+                policy.AuthenticationSchemes.Add(McpDefaults.McpClientSecretScheme);
                 policy.RequireAuthenticatedUser();
             });
         return builder;

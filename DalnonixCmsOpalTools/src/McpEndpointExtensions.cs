@@ -3,6 +3,7 @@
  * and returns the same builder for chaining.
  */
 using Microsoft.AspNetCore.Builder;
+using Dalnonix.Cms.Opal.Tools.Authentication;
 
 namespace Dalnonix.Cms.Opal.Tools;
 
@@ -11,7 +12,7 @@ public static class McpEndpointExtensions
     public static TBuilder RequireClientSecretAuthorization<TBuilder>(this TBuilder builder)
         where TBuilder : IEndpointConventionBuilder
     {
-        builder.RequireAuthorization("McpClientSecret");
+        builder.RequireAuthorization(McpDefaults.McpClientSecretPolicy);
         return builder;
     }
 }

@@ -521,8 +521,6 @@ internal class DefaultBlueprintService : IBlueprintService
 
     private Dictionary<string, object?>? BuildComposition(IContent content)
     {
-        var compositionMapper = this._compositionMapper;
-
         // An experience yields all of its top-level nodes, each serialized from depth 0. A section
         // yields a single node wrapping itself. Other content yields null, so its detail and seed
         // carry no composition.
@@ -530,7 +528,7 @@ internal class DefaultBlueprintService : IBlueprintService
         {
             case ExperienceData experience:
                 {
-                    var composition = compositionMapper.ToComposition(experience);
+                    var composition = _compositionMapper.ToComposition(experience);
                     return new Dictionary<string, object?>
                     {
                         ["nodes"] = composition.Nodes.Select(n => SerializeNode(n, depth: 0)).ToList(),
@@ -539,7 +537,7 @@ internal class DefaultBlueprintService : IBlueprintService
 
             case SectionData section:
                 {
-                    var sectionNode = compositionMapper.ToSectionComposition(section);
+                    var sectionNode = _compositionMapper.ToSectionComposition(section);
                     return new Dictionary<string, object?>
                     {
                         ["nodes"] = new List<object?> { SerializeNode(sectionNode, depth: 0) },
@@ -640,7 +638,7 @@ internal class DefaultBlueprintService : IBlueprintService
     private string ResolveBlockContentTypeName(BlockData block)
     {
         // Prefer the stamped type ID (fast path for saved blocks)
-        var byId = this._contentTypeRepository.Load(block.ContentTypeID);
+        var byId = _contentTypeRepository.Load(block.ContentTypeID);
         if (byId is not null)
         {
             return byId.Name;
@@ -650,6 +648,6 @@ internal class DefaultBlueprintService : IBlueprintService
         var type = block.GetOriginalType();
         // The lookup by CLR type is tried first; only when that type is not registered as a
         // content type is the bare .NET type name returned.
-        return this._contentTypeRepository.Load(type)?.Name ?? type.Name;
+        return _contentTypeRepository.Load(type)?.Name ?? type.Name;
     }
 }
