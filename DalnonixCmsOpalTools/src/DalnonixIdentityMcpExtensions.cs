@@ -143,14 +143,14 @@ internal static class DalnonixIdentityMcpExtensions
         // A missing instance id fails before any claim is read or network call is made.
         if (string.IsNullOrEmpty(instanceId))
         {
-            McpTalroRiaLogMessages.InstanceIdNotConfigured(logger);
+            logger.InstanceIdNotConfigured();
             context.Fail("InstanceId is not configured in DalnonixIdentityOptions.");
             return;
         }
 
         if (context.Principal?.Identity is not ClaimsIdentity claimsIdentity)
         {
-            McpTalroRiaLogMessages.NoClaimsIdentity(logger);
+            logger.NoClaimsIdentity();
             context.Fail("No ClaimsIdentity on principal after token validation.");
             return;
         }
@@ -161,12 +161,12 @@ internal static class DalnonixIdentityMcpExtensions
 
         if (permissionsUri == null)
         {
-            McpTalroRiaLogMessages.MissingInstancePermissionsClaim(logger);
+            logger.MissingInstancePermissionsClaim();
             context.Fail("Token is missing the 'instance_permissions' claim.");
             return;
         }
 
-        McpTalroRiaLogMessages.FetchingInstancePermissions(logger, permissionsUri, instanceId);
+        logger.FetchingInstancePermissions(permissionsUri, instanceId);
 
         // Depending on the token handler in use, the validated token is one of two types, and each
         // holds the original encoded string, which is sent on unchanged.
@@ -179,7 +179,7 @@ internal static class DalnonixIdentityMcpExtensions
 
         if (string.IsNullOrEmpty(accessToken))
         {
-            McpTalroRiaLogMessages.CannotExtractAccessToken(logger);
+            logger.CannotExtractAccessToken();
             context.Fail("Could not extract access token for instance permissions request.");
             return;
         }
@@ -203,7 +203,7 @@ internal static class DalnonixIdentityMcpExtensions
 
             if (!response.IsSuccessStatusCode)
             {
-                McpTalroRiaLogMessages.InstancePermissionsRequestFailed(logger, (int)response.StatusCode);
+                logger.InstancePermissionsRequestFailed((int)response.StatusCode);
                 context.Fail("Failed to resolve instance permissions.");
                 return;
             }
@@ -218,7 +218,7 @@ internal static class DalnonixIdentityMcpExtensions
 
             if (instancePermissions == null)
             {
-                McpTalroRiaLogMessages.NoAccessToInstance(logger, instanceId);
+                logger.NoAccessToInstance(instanceId);
                 context.Fail($"User does not have access to instance '{instanceId}'.");
                 return;
             }
@@ -236,7 +236,7 @@ internal static class DalnonixIdentityMcpExtensions
         }
         catch (Exception ex)
         {
-            McpTalroRiaLogMessages.InstancePermissionsException(logger, ex);
+            logger.InstancePermissionsException(ex);
             // This also catches JSON parse errors and cancellation, and the exception message
             // becomes the failure reason.
             context.Fail($"Error resolving instance permissions: {ex.Message}");
