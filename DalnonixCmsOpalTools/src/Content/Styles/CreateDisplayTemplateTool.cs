@@ -72,7 +72,7 @@ internal class CreateDisplayTemplateTool
             // The settings dictionary is serialized back into one JsonElement object, so
             // ExecuteCore sees the same shape that the MCP entry gets from parsing its string.
             // Absent settings stay null.
-            return await ExecuteCore(user!, _userImpersonationService, _displayTemplateService, parameters.DisplayName, parameters.Key, parameters.NodeType, parameters.BaseType, parameters.ContentType, parameters.IsDefault, parameters.Settings != null ? JsonSerializer.SerializeToElement(parameters.Settings) : ((JsonElement?)null), context.CancellationToken);
+            return await ExecuteCore(user!, _userImpersonationService, _displayTemplateService, parameters.DisplayName, parameters.Key, parameters.NodeType, parameters.BaseType, parameters.ContentType, parameters.IsDefault, parameters.Settings != null ? JsonSerializer.SerializeToElement(parameters.Settings) : null, context.CancellationToken);
         }
         catch (UnauthorizedAccessException ex)
         {
