@@ -2,9 +2,10 @@
  * Implements the content operations behind the assistant's tools on top of the CMS repositories.
  * It creates empty drafts after placement checks, publishes or schedules one stored version, and
  * moves items to the wastebasket. It also reads one version, updates a draft or a new language
- * branch, creates a named variation and builds preview URLs. SetPropertyValue turns JSON into property values by dispatching
- * on the JSON kind and the property class to string, array, object, content-area and list
- * handlers; a failing handler returns false and often leaves a message in _propertyError.
+ * branch, creates a named variation and builds preview URLs. SetPropertyValue turns JSON into
+ * property values by dispatching on the JSON kind and the property class to string, array, object,
+ * content-area and list handlers; a failing handler returns false and often leaves a message in
+ * _propertyError.
  * ReadProperties works the other way, turning stored values into dictionaries and lists, capped by
  * MaxBlockNestingDepth. ApplyComposition rebuilds a visual-builder layout from a JSON node tree,
  * matching keys against the stored layout held in instance fields, so concurrent calls on one
@@ -1111,8 +1112,7 @@ internal class DefaultContentService : IContentService
 
     /// <summary>
     /// Shared gate for publish, get, update, variation, preview, shared area reads, sections and
-    /// referenced components. A null
-    /// principal returns false before the evaluator is called.
+    /// referenced components. A null principal returns false before the evaluator is called.
     /// </summary>
     private bool HasReadAccess(EPiServer.Core.IContent content)
     {
